@@ -169,7 +169,8 @@ namespace JalvoRia
 
         private void OnDestroy()
         {
-            try { _harmony?.UnpatchSelf(); } catch { }
+            try { _harmony?.UnpatchAll(Guid); } catch { }
+            try { Player?.StopAll(); } catch { }
         }
     }
 }
