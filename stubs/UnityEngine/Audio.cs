@@ -32,18 +32,25 @@ namespace UnityEngine
         // Returns false when the samples do not fit in the clip from that offset.
         public bool SetData(float[] data, int offsetSamples)
         {
-            int start = offsetSamples * _channels;
-            if (data == null || start < 0 || start + data.Length > _data.Length) return false;
+            int start = StartOf(data, offsetSamples);
+            if (start < 0) return false;
             Array.Copy(data, 0, _data, start, data.Length);
             return true;
         }
 
         public bool GetData(float[] data, int offsetSamples)
         {
-            int start = offsetSamples * _channels;
-            if (data == null || start < 0 || start + data.Length > _data.Length) return false;
+            int start = StartOf(data, offsetSamples);
+            if (start < 0) return false;
             Array.Copy(_data, start, data, 0, data.Length);
             return true;
+        }
+
+        // Where samples at that offset start in the clip's data, or -1 when they do not fit.
+        private int StartOf(float[] data, int offsetSamples)
+        {
+            int start = offsetSamples * _channels;
+            return data == null || start < 0 || start + data.Length > _data.Length ? -1 : start;
         }
     }
 
