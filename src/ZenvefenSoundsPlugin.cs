@@ -170,7 +170,6 @@ namespace JalvoRia
         private void OnDestroy()
         {
             try { _harmony?.UnpatchAll(Guid); } catch { }
-            try { Player?.StopAll(); } catch { }
         }
     }
 }
