@@ -94,6 +94,27 @@ namespace JalvoRia.Tests
         }
 
         [Fact]
+        public void Apm_ASharedSoundStillSpeaksAfterItsFirstOwnerIsPruned()
+        {
+            // Two enemies under one pack that holds the attack sound; the first one registered
+            // owns it, then dies and is pruned once enough enemies are held.
+            GameObject pack = Host.Root("Pack", 8f);
+            EnemyMelee melee = pack.AddComponent<EnemyMelee>();
+            var owner = new GameObject("Wanderer");
+            owner.transform.SetParent(pack.transform, false);
+            owner.AddComponent<EnemyParent>();
+            var survivor = new GameObject("Wanderer");
+            survivor.transform.SetParent(pack.transform, false);
+            survivor.AddComponent<EnemyParent>();
+            UnityEngine.Object.Destroy(owner);
+            for (int i = 0; i < 32; i++) Host.Enemy("Wanderer", 8f);
+            Host.Run(0.1f);
+
+            melee.soundAttack.Play(Vector3.zero);
+            Assert.Matches("^apm_[12]$", Host.Voice().clip.name);
+        }
+
+        [Fact]
         public void ChasePhrases_RepeatWhileThePlayerIsInRange()
         {
             ModuleConfig config = Host.State("huntsman").Config;

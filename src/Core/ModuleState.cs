@@ -437,6 +437,9 @@ namespace JalvoRia.Core
             // The owner entry is removed only when this instance holds it.
             if (SoundOwners.TryGetValue(sound, out var owner) && ReferenceEquals(owner, instance))
                 SoundOwners.Remove(sound);
+            // Another instance may hold the same sound object: the rest look their sounds up
+            // again, so a survivor adds it back and becomes its owner.
+            foreach (var other in Instances.Values) other.SoundsRegistered = false;
         }
     }
 }
