@@ -189,6 +189,21 @@ namespace JalvoRia.Tests
             Assert.False(GameApi.TrySharedSeed(none, out _));
             Assert.Equal(seed, sameSeed);
             Assert.NotEqual(seed, otherSeed);
+
+            // The server's tick counter wraps, so its clock is often negative: still shared, and
+            // the same on a client whose own clock reads otherwise.
+            PhotonNetwork.ServerTimestamp = -100000;
+            try
+            {
+                Assert.True(GameApi.TrySharedSeed(first, out int wrapped));
+                Host.Run(1f);
+                Assert.True(GameApi.TrySharedSeed(first, out int later));
+                Assert.Equal(wrapped, later);
+            }
+            finally
+            {
+                PhotonNetwork.ServerTimestamp = 0;
+            }
         }
 
         private static EnemyHunter WithView(int viewId)

@@ -82,4 +82,11 @@ namespace Photon.Pun
     {
         public int ViewID;
     }
+
+    // The network's clock in milliseconds, the same on every client; the host sets it as the
+    // server would, and 0 stands for no connection.
+    public static class PhotonNetwork
+    {
+        public static int ServerTimestamp { get; set; }
+    }
 }
