@@ -117,8 +117,7 @@ namespace JalvoRia
 
         internal static bool TryPlay(AudioClip clip, object character, float volume)
         {
-            string reason;
-            return TryPlay(clip, character, volume, out reason);
+            return TryPlay(clip, character, volume, out _);
         }
 
         internal static bool TryPlay(AudioClip clip, object character, float volume, out string reason)

@@ -300,9 +300,8 @@ namespace JalvoRia.Core
             {
                 if (ZenvefenSoundsPlugin.Verbose)
                 {
-                    var age = now - lastByThis;
                     ZenvefenSoundsPlugin.LogInfo($"[{state.Module.Id}] {hook} skipped " +
-                        $"(same sound {age:0.0}s ago)");
+                        $"(same sound {now - lastByThis:0.0}s ago)");
                 }
                 return;
             }

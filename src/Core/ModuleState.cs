@@ -193,8 +193,7 @@ namespace JalvoRia.Core
             var registered = false;
             foreach (var field in Module.AttackSoundFields)
             {
-                var sound = GameApi.Get(instance.Character, field);
-                registered |= TryRegister(sound, instance);
+                registered |= TryRegister(GameApi.Get(instance.Character, field), instance);
             }
 
             if (!registered)

@@ -115,8 +115,7 @@ namespace JalvoRia.Core
             {
                 try
                 {
-                    AudioClip clip = WavLoader.Load(Path.GetFileNameWithoutExtension(path), File.ReadAllBytes(path));
-                    Add(clip);
+                    Add(WavLoader.Load(Path.GetFileNameWithoutExtension(path), File.ReadAllBytes(path)));
                     loaded++;
                 }
                 catch (Exception e)
