@@ -128,9 +128,9 @@ namespace JalvoRia.Core
             }
 
             var sfxFolder = pluginFolder + "/" + module.Id;
-            var hintFolders = new List<string> { "Sfx." + module.Id + "." };
+            var embeddedPrefixes = new List<string> { "Sfx." + module.Id + "." };
             var sounds = SfxSet.Load(
-                pluginDirectory, sfxFolder, hintFolders, ZenvefenSoundsPlugin.Log, module.DisplayName);
+                pluginDirectory, sfxFolder, embeddedPrefixes, ZenvefenSoundsPlugin.Log, module.DisplayName);
 
             if (sounds.IsEmpty)
             {
