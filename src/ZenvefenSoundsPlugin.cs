@@ -16,7 +16,7 @@ namespace JalvoRia
     {
         public const string Guid = "com.Zenvefen.REPO.Sounds";
         public const string Name = "JalvoRia";
-        public const string Version = "0.5.0";
+        public const string Version = BuildInfo.Version;
 
         // The .wav live under BepInEx/plugins/<SfxFolderName>/.
         internal const string SfxFolderName = Name;
